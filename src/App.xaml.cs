@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace C2JamLauncher;
+
+public partial class App : Application
+{
+}
