@@ -62,13 +62,14 @@ public class UpdateTests
             using var compressed = new MemoryStream();
             using (var deflate = new DeflateStream(compressed, CompressionLevel.Optimal))
                 deflate.Write(data);
+            byte[] compressedBytes = compressed.ToArray();
             byte[] nameBytes = Encoding.UTF8.GetBytes(name);
             writer.Write((ushort)nameBytes.Length);
             writer.Write(nameBytes);
             writer.Write((ulong)data.Length);
-            writer.Write((ulong)compressed.ToArray().Length);
+            writer.Write((ulong)compressedBytes.Length);
             writer.Write(0u);
-            writer.Write(compressed.ToArray());
+            writer.Write(compressedBytes);
         }
         writer.Flush();
         return pac.ToArray();
