@@ -121,9 +121,10 @@ namespace C2JamLauncher
         private void CoreWebView2_NewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
         {
             e.Handled = true;
+            if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out Uri? link) || (link.Scheme != Uri.UriSchemeHttp && link.Scheme != Uri.UriSchemeHttps)) return;
             try
             {
-                Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -402,7 +403,7 @@ namespace C2JamLauncher
                     byte[] pacBytes = await CryptoUpdateManager.DownloadWithRetryAsync(_httpClient, fileUrl, progressHandler);
                     
                     // Write to temporary folder
-                    string tempPac = Path.Combine(Path.GetTempPath(), pacFilename);
+                    string tempPac = Path.Combine(Path.GetTempPath(), Path.GetFileName(pacFilename));
                     await File.WriteAllBytesAsync(tempPac, pacBytes);
 
                     UpdateProgress(100.0, LocalizationManager.GetString("UnpackingResources"));
@@ -598,6 +599,8 @@ namespace C2JamLauncher
             {
                 LogToConsole("Self-update failed: " + ex.Message);
                 UpdateProgress(0.0, LocalizationManager.GetString("LauncherUpdateFailed"));
+                ActionBtn.IsEnabled = true;
+                SyncBtn.IsEnabled = true;
             }
         }
 
@@ -623,6 +626,7 @@ namespace C2JamLauncher
 
             uint fileCount = reader.ReadUInt32();
             Directory.CreateDirectory(destinationFolder);
+            string destinationRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(destinationFolder)) + Path.DirectorySeparatorChar;
 
             for (uint i = 0; i < fileCount; i++)
             {
@@ -636,7 +640,9 @@ namespace C2JamLauncher
                 ulong compressedSize = reader.ReadUInt64();
                 uint checksum = reader.ReadUInt32();
 
-                string outPath = Path.Combine(destinationFolder, relName);
+                string outPath = Path.GetFullPath(Path.Combine(destinationFolder, relName));
+                if (!outPath.StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException($"Entry {relName} lies outside the destination folder.");
                 string? outDir = Path.GetDirectoryName(outPath);
                 if (!string.IsNullOrEmpty(outDir))
                     Directory.CreateDirectory(outDir);

@@ -130,7 +130,7 @@ public class UpdateTests
     }
 
     [Fact]
-    public async Task PacExtractorRefusesABadHeaderAndAnotherVersion()
+    public async Task PacExtractorRefusesABadHeaderAnotherVersionAndAnEntryOutsideTheFolder()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
         string bad = Path.Combine(dir, "bad.pac");
@@ -142,5 +142,10 @@ public class UpdateTests
 
         await Assert.ThrowsAsync<InvalidDataException>(() => PacExtractor.ExtractPacAsync(bad, dir));
         await Assert.ThrowsAsync<NotSupportedException>(() => PacExtractor.ExtractPacAsync(v2, dir));
+
+        string outside = Path.Combine(dir, "outside.pac");
+        File.WriteAllBytes(outside, WritePac(1, ("../outside.txt", Encoding.UTF8.GetBytes("x"))));
+        await Assert.ThrowsAsync<InvalidDataException>(() => PacExtractor.ExtractPacAsync(outside, Path.Combine(dir, "game")));
+        Assert.False(File.Exists(Path.Combine(dir, "outside.txt")));
     }
 }
