@@ -491,8 +491,8 @@ namespace C2JamLauncher
                         var splitMsg = msg.Split(' ');
                         if (splitMsg.Length >= 3)
                         {
-                            string prefix = splitMsg[1];
-                            string localizedPrefix = LocalizationManager.GetString("Downloading", prefix, FormatSpeed(bps));
+                            string fileName = splitMsg[1];
+                            string localizedPrefix = LocalizationManager.GetString("Downloading", fileName, FormatSpeed(bps));
                             UpdateProgress(pct, localizedPrefix + " " + string.Join(" ", splitMsg.Skip(2)));
                             return;
                         }

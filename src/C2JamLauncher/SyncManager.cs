@@ -56,10 +56,10 @@ public static class SyncManager
             var pacFilename = filename + ".pac";
             var downloadUrl = syncFolderUrl + pacFilename;
 
-            var progress = new Progress<(double percent, double speedMBps)>(p =>
+            var progress = new Progress<(double percent, double bytesPerSecond)>(p =>
             {
                 var overallPercent = (double)i / totalFiles * 100 + (p.percent / totalFiles);
-                progressCallback($"Downloading {pacFilename} {i + 1} out of {totalFiles}", overallPercent, p.speedMBps);
+                progressCallback($"Downloading {pacFilename} {i + 1} out of {totalFiles}", overallPercent, p.bytesPerSecond);
             });
 
             var pacBytes = await CryptoUpdateManager.DownloadWithRetryAsync(client, downloadUrl, progress);
