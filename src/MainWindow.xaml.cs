@@ -176,10 +176,10 @@ namespace C2JamLauncher
 
         private void LogToConsole(string text)
         {
-            string mask1 = text.Replace(BasePatcherUrl, "[REMOTE_SERVER]/");
-            string mask2 = Regex.Replace(mask1, @"launchstr=.*", "launchstr=[REDACTED]");
-            string mask3 = Regex.Replace(mask2, @"with args: .*", "with args: [REDACTED]");
-            Logger.Log(mask3);
+            string serverMasked = text.Replace(BasePatcherUrl, "[REMOTE_SERVER]/");
+            string launchStrMasked = Regex.Replace(serverMasked, @"launchstr=.*", "launchstr=[REDACTED]");
+            string argsMasked = Regex.Replace(launchStrMasked, @"with args: .*", "with args: [REDACTED]");
+            Logger.Log(argsMasked);
         }
 
         private void UpdateProgress(double percentage, string text)
@@ -254,16 +254,16 @@ namespace C2JamLauncher
                 string gameIpRaw = ExtractConfigValue(configText, "gameIPDNS") ?? "127.0.0.1";
                 string gameIp = ResolveDnsToIp(gameIpRaw);
                 
-                string game1 = ExtractConfigValue(configText, "gameport1") ?? "15010";
-                string game2 = ExtractConfigValue(configText, "gameport2") ?? "15010";
-                string game3 = ExtractConfigValue(configText, "gameport3") ?? "15010";
-                string game4 = ExtractConfigValue(configText, "gameport4") ?? "15010";
-                string game5 = ExtractConfigValue(configText, "gameport5") ?? "15010";
-                string game6 = ExtractConfigValue(configText, "gameport6") ?? "15010";
-                string game7 = ExtractConfigValue(configText, "gameport7") ?? "15010";
-                string game8 = ExtractConfigValue(configText, "gameport8") ?? "15010";
+                string gamePort1 = ExtractConfigValue(configText, "gameport1") ?? "15010";
+                string gamePort2 = ExtractConfigValue(configText, "gameport2") ?? "15010";
+                string gamePort3 = ExtractConfigValue(configText, "gameport3") ?? "15010";
+                string gamePort4 = ExtractConfigValue(configText, "gameport4") ?? "15010";
+                string gamePort5 = ExtractConfigValue(configText, "gameport5") ?? "15010";
+                string gamePort6 = ExtractConfigValue(configText, "gameport6") ?? "15010";
+                string gamePort7 = ExtractConfigValue(configText, "gameport7") ?? "15010";
+                string gamePort8 = ExtractConfigValue(configText, "gameport8") ?? "15010";
 
-                _launchStrValue = $"1 {gameIp} o2jam/patch {serverIp}:{serverPort} 1 1 1 1 1 1 1 1 {gameIp} {game1} {gameIp} {game2} {gameIp} {game3} {gameIp} {game4} {gameIp} {game5} {gameIp} {game6} {gameIp} {game7} {gameIp} {game8}";
+                _launchStrValue = $"1 {gameIp} o2jam/patch {serverIp}:{serverPort} 1 1 1 1 1 1 1 1 {gameIp} {gamePort1} {gameIp} {gamePort2} {gameIp} {gamePort3} {gameIp} {gamePort4} {gameIp} {gamePort5} {gameIp} {gamePort6} {gameIp} {gamePort7} {gameIp} {gamePort8}";
 
                 string patchesFile = ExtractConfigValue(configText, "patchlistfile") ?? "patches.txt";
                 _patchesUrl = BasePatcherUrl + patchesFile;
