@@ -21,7 +21,7 @@ namespace C2JamLauncher
     public partial class MainWindow : Window
     {
         private const string BasePatcherUrl = "http://patch.example:15000/launcherweb/";
-        private const string ConfigUrl = "http://patch.example:15000/launcherweb/config.txt";
+        private const string ConfigUrl = BasePatcherUrl + "config.txt";
 
         private static readonly HttpClient _httpClient = new HttpClient
         {
@@ -36,10 +36,10 @@ namespace C2JamLauncher
         private Uri? _currentNewsUrl = null;
         private ActionState _currentActionState = ActionState.StartGame;
 
-        private string _patchesUrl = "http://patch.example:15000/launcherweb/patches.txt";
-        private string _updateArchiveBaseUrl = "http://patch.example:15000/launcherweb/update/";
-        private string _syncDataUrl = "http://patch.example:15000/launcherweb/syncdata.txt";
-        private string _syncDataFolderUrl = "http://patch.example:15000/launcherweb/syncdata/";
+        private string _patchesUrl = BasePatcherUrl + "patches.txt";
+        private string _updateArchiveBaseUrl = BasePatcherUrl + "update/";
+        private string _syncDataUrl = BasePatcherUrl + "syncdata.txt";
+        private string _syncDataFolderUrl = BasePatcherUrl + "syncdata/";
         private string _launchStrValue = "";
         private Dictionary<int, string> _remotePatches = new Dictionary<int, string>();
         
@@ -616,7 +616,7 @@ namespace C2JamLauncher
             using var fs = new FileStream(pacFilePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true);
             using var reader = new BinaryReader(fs, Encoding.UTF8, leaveOpen: true);
 
-            byte[] magic = reader.ReadBytes(8);
+            byte[] magic = reader.ReadBytes(MagicHeader.Length);
             if (!magic.AsSpan().SequenceEqual(MagicHeader))
                 throw new InvalidDataException("Invalid .pac magic header.");
 
