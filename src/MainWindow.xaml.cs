@@ -195,8 +195,7 @@ namespace C2JamLauncher
         {
             if (string.IsNullOrEmpty(input)) return input;
             string noBlock = Regex.Replace(input, @"/\*.*?\*/", "", RegexOptions.Singleline);
-            string noLine = Regex.Replace(noBlock, @"(?<!:)//.*$", "", RegexOptions.Multiline);
-            return noLine;
+            return Regex.Replace(noBlock, @"(?<!:)//.*$", "", RegexOptions.Multiline);
         }
 
         private string ResolveDnsToIp(string hostNameOrAddress)
